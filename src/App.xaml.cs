@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PrireRex.Client;
+
+public partial class App : Application
+{
+}
