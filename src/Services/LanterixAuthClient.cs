@@ -24,9 +24,8 @@ namespace PrireRex.Client.Services
                 apiBase = "https://" + apiBase;
             }
 
-            // The trailing slash keeps the base a directory, but the leading "/" from
-            // NormalizePath makes paths resolve from the host root, dropping any path segment in
-            // the base.
+            // The trailing slash keeps the base a directory, so BuildUri resolves paths below it
+            // and a path segment in the base (e.g. "/lanterix") is kept.
             _baseUri = new Uri(apiBase + "/", UriKind.Absolute);
 
             // 2) Paths (por si quieres cambiarlos sin recompilar)
@@ -37,13 +36,13 @@ namespace PrireRex.Client.Services
         private static string NormalizePath(string path)
         {
             path = (path ?? string.Empty).Trim();
-            // Empty or blank input maps to "/", i.e. the base host root.
+            // Empty or blank input maps to "/", i.e. the base itself.
             if (path.Length == 0) return "/";
             if (!path.StartsWith("/")) path = "/" + path;
             return path;
         }
 
-        private Uri BuildUri(string path) => new Uri(_baseUri, path);
+        private Uri BuildUri(string path) => new Uri(_baseUri, path.TrimStart('/'));
 
         public async System.Threading.Tasks.Task<(bool ok, string message, string? token)> LoginAsync(
             string email,
