@@ -446,29 +446,43 @@ namespace PrireRex.Client
 
         private async void BtnJoin_Click(object sender, RoutedEventArgs e)
         {
-            // Only positive whole numbers are accepted; text with spaces inside, letters or
-            // separators fails the parse.
-            if (!long.TryParse((TxtJoinCode.Text ?? string.Empty).Trim(), out var peerPublicId) || peerPublicId <= 0)
+            long peerPublicId;
+            string sessionPass;
+
+            // Un código completo (ID-CLAVE) ya trae la clave, así que no se pide con JoinPassWindow.
+            if (TryParseJoinCode(TxtJoinCode.Text ?? string.Empty, out var codeId, out var codePass, out _, out _))
             {
-                MessageBox.Show("Indica un ID válido (solo números).", "PrireRex",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
+                peerPublicId = long.Parse(codeId);
+                sessionPass = codePass;
             }
-
-            var win = new JoinPassWindow(peerPublicId) { Owner = this };
-            if (win.ShowDialog() != true) return;
-
-            // Trimmed again though JoinPassWindow already trims, so this check does not depend on
-            // the dialog.
-            var sessionPass = (win.SessionPass ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(sessionPass))
+            else
             {
-                MessageBox.Show("Debes indicar una clave válida.", "PrireRex",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
+                // Only positive whole numbers are accepted; text with spaces inside, letters or
+                // separators fails the parse.
+                if (!long.TryParse((TxtJoinCode.Text ?? string.Empty).Trim(), out peerPublicId) || peerPublicId <= 0)
+                {
+                    MessageBox.Show("Indica un ID válido (solo números).", "PrireRex",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                var win = new JoinPassWindow(peerPublicId) { Owner = this };
+                if (win.ShowDialog() != true) return;
+
+                // Trimmed again though JoinPassWindow already trims, so this check does not depend on
+                // the dialog.
+                sessionPass = (win.SessionPass ?? string.Empty).Trim();
+                if (string.IsNullOrWhiteSpace(sessionPass))
+                {
+                    MessageBox.Show("Debes indicar una clave válida.", "PrireRex",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
             }
 
             StatusText = "Solicitando conexión...";
+            // While set, the 2-second refresh leaves the join status text and the answer alone.
+            _joining = true;
 
             try
             {
@@ -503,6 +517,10 @@ namespace PrireRex.Client
                     MessageBoxButton.OK, MessageBoxImage.Error);
 
                 StatusText = "Error uniendo a sesión.";
+            }
+            finally
+            {
+                _joining = false;
             }
         }
 
@@ -577,16 +595,13 @@ namespace PrireRex.Client
 
         private void BtnLogin_Click(object sender, RoutedEventArgs e)
         {
-            var url = GetPortalUrl("login");
-            if (url == null)
-            {
-                MessageBox.Show("Configura Cds:BaseUrl (portal) en appsettings.json.",
-                    "PrireRex", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
+            var win = new LoginWindow { Owner = this };
+            if (win.ShowDialog() != true) return;
 
-            OpenExternalUrl(url);
-            StatusText = "Abriendo portal de inicio de sesión...";
+            // LoginWindow sets Token before closing with true; the email is the one typed there.
+            LanterixSession.Token = win.Token;
+            LanterixSession.Email = (win.TxtEmail.Text ?? string.Empty).Trim();
+            StatusText = $"Sesión iniciada como {LanterixSession.Email}.";
         }
 
         private void LinkRegister_Click(object sender, RoutedEventArgs e)
