@@ -20,6 +20,7 @@ namespace PrireRex.Client
             // default 100 seconds.
             var http = new HttpClient { Timeout = TimeSpan.FromSeconds(25) };
             _auth = new LanterixAuthClient(http);
+            Closed += (_, _) => http.Dispose();
         }
 
         private async void BtnLogin_Click(object sender, RoutedEventArgs e)

@@ -506,7 +506,7 @@ namespace PrireRex.Client
                     data.TryGetValue("message", out var m))
                     msg = m;
 
-                MessageBox.Show(msg ?? "No se pudo unir a la sesión.", "PrireRex",
+                MessageBox.Show(string.IsNullOrWhiteSpace(msg) ? "No se pudo unir a la sesión." : msg, "PrireRex",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 StatusText = "No se pudo unir a la sesión.";

@@ -8,7 +8,7 @@ namespace PrireRex.Client
     public partial class RegisterWindow : Window
     {
         /// <summary>
-        /// Owns its own HttpClient per window instance; nothing in this class disposes it.
+        /// Owns its own HttpClient per window instance, disposed when the window closes.
         /// </summary>
         private readonly LanterixAuthClient _auth;
         private CancellationTokenSource? _cts;
@@ -16,7 +16,9 @@ namespace PrireRex.Client
         public RegisterWindow()
         {
             InitializeComponent();
-            _auth = new LanterixAuthClient(new System.Net.Http.HttpClient());
+            var http = new System.Net.Http.HttpClient();
+            _auth = new LanterixAuthClient(http);
+            Closed += (_, _) => http.Dispose();
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace PrireRex.Client.Services
 
             try
             {
-                var res = await _http.PostAsJsonAsync(uri, new { email, password }, ct);
+                using var res = await _http.PostAsJsonAsync(uri, new { email, password }, ct);
 
                 // Body is read before the status check so an error response with a JSON message
                 // can still supply the user-facing text.
@@ -107,7 +107,7 @@ namespace PrireRex.Client.Services
 
             try
             {
-                var res = await _http.PostAsJsonAsync(uri, new { company, name, email, password }, ct);
+                using var res = await _http.PostAsJsonAsync(uri, new { company, name, email, password }, ct);
 
                 BasicResponse? body = null;
                 try
