@@ -262,19 +262,19 @@ namespace PrireRex.Client
                     {
                         // Item3 reads the message from a tuple-shaped reply, matching the Item1
                         // and Item2 lookups in TryExtractOkAndData.
-                        var try1 = GetMemberString(openObj, "Item3")
-                                   ?? GetMemberString(openObj, "message")
-                                   ?? GetMemberString(openObj, "Message")
-                                   ?? GetMemberString(openObj, "error")
-                                   ?? GetMemberString(openObj, "Error")
-                                   ?? string.Empty;
+                        var message = GetMemberString(openObj, "Item3")
+                                      ?? GetMemberString(openObj, "message")
+                                      ?? GetMemberString(openObj, "Message")
+                                      ?? GetMemberString(openObj, "error")
+                                      ?? GetMemberString(openObj, "Error")
+                                      ?? string.Empty;
 
-                        if (!string.IsNullOrWhiteSpace(try1))
+                        if (!string.IsNullOrWhiteSpace(message))
                         {
                             // A failed reply whose text says there is no open session, or contains
                             // 404, means no session rather than an error.
-                            if (try1.Contains("No hay sesión abierta", StringComparison.OrdinalIgnoreCase)) return OpenSessionState.None;
-                            if (try1.Contains("404", StringComparison.OrdinalIgnoreCase)) return OpenSessionState.None;
+                            if (message.Contains("No hay sesión abierta", StringComparison.OrdinalIgnoreCase)) return OpenSessionState.None;
+                            if (message.Contains("404", StringComparison.OrdinalIgnoreCase)) return OpenSessionState.None;
                         }
 
                         return OpenSessionState.Unknown;
