@@ -294,31 +294,31 @@ namespace PrireRex.Client
         /// true with an empty dictionary when no data member exists or it is neither dictionary
         /// type.
         /// </summary>
-        private static bool TryExtractOkAndData(object? statusObj, out bool ok, out Dictionary<string, string> data)
+        private static bool TryExtractOkAndData(object? reply, out bool ok, out Dictionary<string, string> data)
         {
             ok = false;
             // Case-insensitive keys let "publicId" and "PublicId" both match.
             data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            if (statusObj == null) return false;
+            if (reply == null) return false;
 
-            var t = statusObj.GetType();
+            var t = reply.GetType();
 
             // Names are tried in order and the first non-null wins, so a bool "ok" of false still
             // takes precedence over "success".
             object? okVal =
-                GetMemberValue(t, statusObj, "ok")
-                ?? GetMemberValue(t, statusObj, "Ok")
-                ?? GetMemberValue(t, statusObj, "success")
-                ?? GetMemberValue(t, statusObj, "Success")
-                ?? GetMemberValue(t, statusObj, "Item1");
+                GetMemberValue(t, reply, "ok")
+                ?? GetMemberValue(t, reply, "Ok")
+                ?? GetMemberValue(t, reply, "success")
+                ?? GetMemberValue(t, reply, "Success")
+                ?? GetMemberValue(t, reply, "Item1");
 
             ok = ToBool(okVal);
 
             var dataVal =
-                GetMemberValue(t, statusObj, "data")
-                ?? GetMemberValue(t, statusObj, "Data")
-                ?? GetMemberValue(t, statusObj, "Item2");
+                GetMemberValue(t, reply, "data")
+                ?? GetMemberValue(t, reply, "Data")
+                ?? GetMemberValue(t, reply, "Item2");
 
             if (dataVal == null) return true;
 
