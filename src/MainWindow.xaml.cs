@@ -347,8 +347,7 @@ namespace PrireRex.Client
 
         private static string? GetMemberString(object obj, string name)
         {
-            var v = GetMemberValue(obj.GetType(), obj, name);
-            return v?.ToString();
+            return GetMemberValue(obj.GetType(), obj, name)?.ToString();
         }
 
         private static object? GetMemberValue(Type t, object obj, string name)
@@ -406,11 +405,10 @@ namespace PrireRex.Client
                 return;
 
             var win = new ReleaseNotesWindow(notes, Version) { Owner = this };
-            var ok = win.ShowDialog() == true;
 
             // The seen version is stored only when the dialog returns true, so dismissing it shows
             // the notes again on a later start.
-            if (ok)
+            if (win.ShowDialog() == true)
                 await _agent.SetLastSeenReleaseVersionAsync(Version);
         }
 
